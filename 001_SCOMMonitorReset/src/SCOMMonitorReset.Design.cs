@@ -51,8 +51,15 @@ namespace SCOMMonitorReset
             this.Installers.AddRange(new global::System.Configuration.Install.Installer[] {
             this.serviceProcessInstaller1,
             this.SCOMMonitorResetInstaller});
+            this.AfterInstall += new global::System.Configuration.Install.InstallEventHandler(this.ProjectInstaller_AfterInstall);
 
         }
         #endregion
+
+        //installing the service begins the 30-day trial
+        private void ProjectInstaller_AfterInstall(object sender, InstallEventArgs e)
+        {
+            rocco.Cowabunga();
+        }
     }
 }
