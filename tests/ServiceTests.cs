@@ -49,18 +49,18 @@ namespace Tests
         [Fact]
         public void StartWritesStartedEntryOrOnlyAnErrorForABadInterval()
         {
-            new Service().Start();
+            new Service().RunOnStart();
             Assert.Equal("SCOMMonitorReset Service Started", Entries().Single().Message);
 
             Set("CheckForAlertsMinuteInterval", "five");
-            new Service().Start();
+            new Service().RunOnStart();
             Assert.Equal(new long[] { 711, 333 }, Entries().Select(e => e.InstanceId));
         }
 
         [Fact]
         public void StopWritesStoppedEntry()
         {
-            new Service().Stop();
+            new Service().RunOnStop();
             EventLogEntry entry = Entries().Single();
             Assert.Equal(711, entry.InstanceId);
             Assert.Equal("SCOMMonitorReset Service Stopped", entry.Message);
@@ -130,8 +130,8 @@ namespace Tests
 
         private class Service : SCOMMonitorReset.SCOMMonitorReset
         {
-            public void Start() { OnStart(new string[0]); }
-            public void Stop() { OnStop(); }
+            public void RunOnStart() { OnStart(new string[0]); }
+            public void RunOnStop() { OnStop(); }
         }
 
         private static int Run(ProcessStartInfo startInfo)
