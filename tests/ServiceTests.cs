@@ -72,8 +72,11 @@ namespace Tests
             RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).DeleteSubKeyTree(@"Software\SCOMMonitorReset", false);
             string service = typeof(ProjectInstaller).Assembly.Location;
             // installutil takes a path that starts with / for an option
-            var installUtil = new ProcessStartInfo("mono", "/usr/lib/mono/4.5/installutil.exe " + Path.GetFileName(service)) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(service) };
-            Assert.Equal(0, Run(installUtil));
+            using (Process installUtil = Process.Start(new ProcessStartInfo("mono", "/usr/lib/mono/4.5/installutil.exe " + Path.GetFileName(service)) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(service) }))
+            {
+                installUtil.WaitForExit();
+                Assert.Equal(0, installUtil.ExitCode);
+            }
 
             Assert.True(rocco.TurtlePower());
             Assert.Equal(new Service().ServiceName, new ProjectInstaller().Installers.OfType<ServiceInstaller>().Single().ServiceName);
@@ -132,15 +135,6 @@ namespace Tests
         {
             public void RunOnStart() { OnStart(new string[0]); }
             public void RunOnStop() { OnStop(); }
-        }
-
-        private static int Run(ProcessStartInfo startInfo)
-        {
-            using (Process process = Process.Start(startInfo))
-            {
-                process.WaitForExit();
-                return process.ExitCode;
-            }
         }
 
         private static List<EventLogEntry> Entries()
