@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceProcess;
@@ -47,21 +48,23 @@ namespace Tests
         }
 
         [Fact]
-        public void StartWritesStartedEntryOrOnlyAnErrorForABadInterval()
+        public void StartWritesStartedEntryOrFailsWithAnErrorForABadInterval()
         {
             new Service().RunOnStart();
             Assert.Equal("SCOMMonitorReset Service Started", Entries().Single().Message);
 
             Set("CheckForAlertsMinuteInterval", "five");
-            new Service().RunOnStart();
+            Assert.Throws<FormatException>(() => new Service().RunOnStart());
             Assert.Equal(new long[] { 711, 333 }, Entries().Select(e => e.InstanceId));
         }
 
         [Fact]
         public void StopWritesStoppedEntry()
         {
-            new Service().RunOnStop();
-            EventLogEntry entry = Entries().Single();
+            var service = new Service();
+            service.RunOnStart();
+            service.RunOnStop();
+            EventLogEntry entry = Entries().Last();
             Assert.Equal(711, entry.InstanceId);
             Assert.Equal("SCOMMonitorReset Service Stopped", entry.Message);
         }
@@ -96,7 +99,10 @@ namespace Tests
             Seed("not a monitor alert", isMonitorAlert: "0");
 
             new Service().OnTimer(null, null);
+            int connections = Connections();
+            new Service().OnTimer(null, null);
 
+            Assert.Equal(connections, Connections());
             Assert.Equal(new[] { "meets every rule", "monitor already healthy" }, Query("SELECT Id FROM MonitoringObject WHERE HealthState = @p0 ORDER BY Id", "1").Select(r => r[0]));
             Assert.Equal(new[] { "meets every rule", "Monitor Reset", "Monitor Reset" }, Query("SELECT Id, CustomField1, Comment FROM Alert WHERE Comment IS NOT NULL").Single());
             EventLogEntry entry = Entries().Single();
@@ -135,6 +141,12 @@ namespace Tests
         {
             public void RunOnStart() { OnStart(new string[0]); }
             public void RunOnStop() { OnStop(); }
+        }
+
+        // the connections open to the database stand-in
+        private static int Connections()
+        {
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.RemoteEndPoint.Port == 14331 && c.State == TcpState.Established);
         }
 
         private static List<EventLogEntry> Entries()

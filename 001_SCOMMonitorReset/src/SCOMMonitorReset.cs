@@ -17,6 +17,8 @@ namespace SCOMMonitorReset
 {
     public class SCOMMonitorReset : ServiceBase
     {
+        private System.Timers.Timer myTimer;
+
         public SCOMMonitorReset()
         {
             InitializeComponent();
@@ -28,27 +30,28 @@ namespace SCOMMonitorReset
             {
                 // A missing setting converts to 0, and non-numeric text makes Convert throw. A
                 // zero or negative interval makes the Timer throw. In each case the catch logs the
-                // error and no timer is started.
+                // error and the start fails.
                 int myinterval = Convert.ToInt32(ConfigurationManager.AppSettings["CheckForAlertsMinuteInterval"]);
                 //convert to milisec
                 myinterval = myinterval*60000;
                 Alerts.CreateServiceEventLog("SCOMMonitorReset Service Started");
                 // The first check runs one full interval after start, then repeats, because
                 // AutoReset defaults to true. For example, 5 minutes becomes 300000 ms.
-                System.Timers.Timer myTimer = new System.Timers.Timer {Interval = myinterval};
+                myTimer = new System.Timers.Timer {Interval = myinterval};
                 myTimer.Elapsed += OnTimer;
                 myTimer.Start();
             }
             catch (Exception ex)
             {
-                // Startup errors are only logged, and OnStart still returns normally, so the
-                // service shows as running with no timer.
+                // Startup errors are logged and thrown again, so the service fails to start.
                 Alerts.CreateErrorEventLog(ex.Message);
+                throw;
             }
         }
 
         protected override void OnStop()
         {
+            myTimer.Stop();
             Alerts.CreateServiceEventLog("SCOMMonitorReset Service Stopped");
         }
 
@@ -74,7 +77,7 @@ namespace SCOMMonitorReset
 
 
                     //connect to SCOM and get the object
-                    var scomGrp = new ManagementGroup(mySCOMManagementServer);
+                    using var scomGrp = new ManagementGroup(mySCOMManagementServer);
 
                     //instantiate alert list
                     var myalertlist =new List<Alerts>();

@@ -1,6 +1,7 @@
 // Stand-in for the SCOM SDK and its management server: only the members that SCOMMonitorReset
 // calls. The management group's objects and alerts are the rows of the OperationsManager database
-// on the server that ManagementGroup is given, reached with System.Data.SqlClient.
+// on the server that ManagementGroup is given, reached with System.Data.SqlClient over a connection
+// that ManagementGroup opens when it is made and holds until it is disposed.
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -11,13 +12,14 @@ using Microsoft.EnterpriseManagement.Monitoring;
 
 namespace Microsoft.EnterpriseManagement
 {
-    public class ManagementGroup
+    public class ManagementGroup : IDisposable
     {
-        private readonly string connectionString;
+        private readonly SqlConnection myConnection;
 
         public ManagementGroup(string serverName)
         {
-            connectionString = "Server=" + serverName + ";Database=OperationsManager;Integrated Security=SSPI";
+            myConnection = new SqlConnection("Server=" + serverName + ";Database=OperationsManager;Integrated Security=SSPI");
+            myConnection.Open();
             EntityObjects = new EntityObjectsManagement(this);
             OperationalData = new OperationalDataManagement(this);
         }
@@ -29,22 +31,23 @@ namespace Microsoft.EnterpriseManagement
         // runs sqlStatement with the values bound as @p0, @p1, ... and hands each row to readRow
         internal void Execute(string sqlStatement, Action<SqlDataReader> readRow, params object[] values)
         {
-            using (SqlConnection myConnection = new SqlConnection(connectionString))
+            SqlCommand cmd = new SqlCommand(sqlStatement, myConnection);
+            for (int i = 0; i < values.Length; i++)
             {
-                myConnection.Open();
-                SqlCommand cmd = new SqlCommand(sqlStatement, myConnection);
-                for (int i = 0; i < values.Length; i++)
+                cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
+            }
+            using (SqlDataReader rdr = cmd.ExecuteReader())
+            {
+                while (rdr.Read())
                 {
-                    cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
-                }
-                using (SqlDataReader rdr = cmd.ExecuteReader())
-                {
-                    while (rdr.Read())
-                    {
-                        readRow(rdr);
-                    }
+                    readRow(rdr);
                 }
             }
+        }
+
+        public void Dispose()
+        {
+            myConnection.Dispose();
         }
     }
 
