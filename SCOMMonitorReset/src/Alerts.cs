@@ -65,74 +65,74 @@ namespace SCOMMonitorReset
 
         public static void CreateErrorEventLog(string eventInfo)
         {
-            string LogName = "ScomMonitorReset";
-            string SourceName = "Application";
+            string SourceName = "ScomMonitorReset";
+            string LogName = "Application";
 
             // Create the source, if it does not already exist.
-            if (!EventLog.SourceExists(LogName))
+            if (!EventLog.SourceExists(SourceName))
             {
                 //An event log source should not be created and immediately used.
                 //There is a latency time to enable the source, it should be created
                 //prior to executing the application that uses the source.
                 //Execute this sample a second time to use the new source.
-                EventLog.CreateEventSource(LogName, SourceName);
+                EventLog.CreateEventSource(SourceName, LogName);
             }
 
-            EventLog.WriteEntry(LogName, eventInfo, EventLogEntryType.Error, 333);
+            EventLog.WriteEntry(SourceName, eventInfo, EventLogEntryType.Error, 333);
         }
 
         public static void CreateInfoEventLog(string eventInfo)
         {
-            string LogName = "ScomMonitorReset";
-            string SourceName = "Application";
+            string SourceName = "ScomMonitorReset";
+            string LogName = "Application";
 
             // Create the source, if it does not already exist.
-            if (!EventLog.SourceExists(LogName))
+            if (!EventLog.SourceExists(SourceName))
             {
                 //An event log source should not be created and immediately used.
                 //There is a latency time to enable the source, it should be created
                 //prior to executing the application that uses the source.
                 //Execute this sample a second time to use the new source.
-                EventLog.CreateEventSource(LogName, SourceName);
+                EventLog.CreateEventSource(SourceName, LogName);
             }
 
-            EventLog.WriteEntry(LogName, eventInfo, EventLogEntryType.Information, 777);
+            EventLog.WriteEntry(SourceName, eventInfo, EventLogEntryType.Information, 777);
         }
 
         public static void CreateLicenseEventLog(string eventInfo)
         {
-            string LogName = "ScomMonitorReset";
-            string SourceName = "Application";
+            string SourceName = "ScomMonitorReset";
+            string LogName = "Application";
 
             // Create the source, if it does not already exist.
-            if (!EventLog.SourceExists(LogName))
+            if (!EventLog.SourceExists(SourceName))
             {
                 //An event log source should not be created and immediately used.
                 //There is a latency time to enable the source, it should be created
                 //prior to executing the application that uses the source.
                 //Execute this sample a second time to use the new source.
-                EventLog.CreateEventSource(LogName, SourceName);
+                EventLog.CreateEventSource(SourceName, LogName);
             }
 
-            EventLog.WriteEntry(LogName, eventInfo, EventLogEntryType.Error, 112);
+            EventLog.WriteEntry(SourceName, eventInfo, EventLogEntryType.Error, 112);
         }
 
         public static void CreateServiceEventLog(string eventInfo)
         {
-            string LogName = "ScomMonitorReset";
-            string SourceName = "Application";
+            string SourceName = "ScomMonitorReset";
+            string LogName = "Application";
 
             // Create the source, if it does not already exist.
-            if (!EventLog.SourceExists(LogName))
+            if (!EventLog.SourceExists(SourceName))
             {
                 //An event log source should not be created and immediately used.
                 //There is a latency time to enable the source, it should be created
                 //prior to executing the application that uses the source.
                 //Execute this sample a second time to use the new source.
-                EventLog.CreateEventSource(LogName, SourceName);
+                EventLog.CreateEventSource(SourceName, LogName);
             }
 
-            EventLog.WriteEntry(LogName, eventInfo, EventLogEntryType.Information, 711);
+            EventLog.WriteEntry(SourceName, eventInfo, EventLogEntryType.Information, 711);
         }
     }
 }
