@@ -48,11 +48,10 @@ namespace SCOMMonitorReset
                     {
                        myConnection.Open();
 
-                       SqlDataReader rdr = null;
                        SqlCommand cmd = new SqlCommand(sqlStatement, myConnection);
                        cmd.Parameters.AddWithValue("@numbOfMin", (object)numbOfMin ?? DBNull.Value);
                        cmd.Parameters.AddWithValue("@myCustomText", myCustomText ?? "");
-                       rdr = cmd.ExecuteReader();
+                       SqlDataReader rdr = cmd.ExecuteReader();
 
                       while (rdr.Read())
                          {

@@ -79,11 +79,8 @@ namespace SCOMMonitorReset
                     //connect to SCOM and get the object
                     using var scomGrp = new ManagementGroup(mySCOMManagementServer);
 
-                    //instantiate alert list
-                    var myalertlist =new List<Alerts>();
-
                     //get the alert list
-                    myalertlist = Alerts.GetAlerts(mySCOMOpsDBServer, mySCOMOpsDBName, myCustomField, myCustomText, myNoMinAlerts);
+                    var myalertlist = Alerts.GetAlerts(mySCOMOpsDBServer, mySCOMOpsDBName, myCustomField, myCustomText, myNoMinAlerts);
 
                     foreach (var a in myalertlist)
                     {
